@@ -4,7 +4,6 @@
 namespace AdaptiveImages.CMP;
 
 using AdaptiveImages.Providers;
-using EPiServer.Globalization;
 
 public class CmpImageProviderOption : ImageProviderOption
 {

@@ -9,8 +9,6 @@ using AdaptiveImages.CMP.Usage;
 using AdaptiveImages.Core;
 using AdaptiveImages.Providers;
 using EPiServer;
-using EPiServer.Globalization;
-using EPiServer.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 

@@ -14,7 +14,6 @@ using AdaptiveImages.Models;
 using AdaptiveImages.Providers;
 using EPiServer;
 using EPiServer.Core;
-using EPiServer.SpecializedProperties;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -196,7 +195,7 @@ internal class CmpImageProviderHostedService : IHostedService
                     }
 
                     _logger.LogDebug("Clearing usage with ID {UsageId} on content with ID {ContentId}...", usage.Id, e.ContentLink.ID);
-                    _cmpClient.DeleteUsage(usage.Id, usage.Id).GetAwaiter().GetResult();
+                    _cmpClient.DeleteUsage(usage.AssetId, usage.Id).GetAwaiter().GetResult();
                 }
             }
             catch (Exception exception)
