@@ -35,7 +35,7 @@ public class UsageTests(CmpServerFixture server)
 
         Assert.Equal("a1,a3", Usages(contentId));
         Assert.All(server.Data.Lineages(["a1"]).Where(lineage => lineage.Uri!.EndsWith($"/{contentId}")),
-            lineage => Assert.Equal($"Adaptive Images for Optimizely [Page {contentId}]", lineage.Name));
+            lineage => Assert.Matches($"^{CmpClient.LINEAGE_NAME_PREFIX}.* \\[Page {contentId}\\]$", lineage.Name));
     }
 
     [Fact]
@@ -74,7 +74,7 @@ public class UsageTests(CmpServerFixture server)
         using var host = await server.StartHost("--Cmp:ReportUsage=false");
         var contentId = ++_lastContentId;
         Publish(host, contentId, "a1");
-        server.Data.AddLineage("a4", new Lineage(null, null, "Adaptive Images for Optimizely [kept]", $"http://127.0.0.1:5090/edit/en/{contentId}"));
+        server.Data.AddLineage("a4", new Lineage(null, null, $"{CmpClient.LINEAGE_NAME_PREFIX} [kept]", $"http://127.0.0.1:5090/edit/en/{contentId}"));
 
         Publish(host, contentId, "a4");
         host.Services.GetRequiredService<ContentStore>().Delete(new ContentReference(contentId));
