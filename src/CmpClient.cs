@@ -45,12 +45,14 @@ namespace AdaptiveImages.CMP
 
         /// <summary>
         /// The header is set on the shared client's defaults, so it applies to every later request
-        /// through this HttpClient, including requests made by other concurrent calls.
+        /// through this HttpClient, including requests made by other concurrent calls. It is
+        /// written only when the token has changed, so concurrent calls do not rewrite it.
         /// </summary>
         private async Task SetBearerToken()
         {
             var accessToken = await _apiAuthentication.GetBearerToken();
-            _httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
+            if (_httpClient.DefaultRequestHeaders.Authorization?.Parameter != accessToken)
+                _httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
         }
 
         public async Task<CmpAsset?> Get(string id)
@@ -74,16 +76,16 @@ namespace AdaptiveImages.CMP
                 return null;
             }
 
-            // Tags becomes a lazy projection of the tag names. ImageResolution and Tags are read
-            // without null checks, so a response that lacks image_resolution or tags makes this
-            // mapping throw. The thumbnail URL gets ?width=150 appended, and a null ThumbnailUrl
-            // leaves just "?width=150".
+            // Tags becomes a lazy projection of the tag names, or null when the response has none.
+            // ImageResolution is read without a null check, so a response that lacks
+            // image_resolution makes this mapping throw. The thumbnail URL gets ?width=150
+            // appended, and a null ThumbnailUrl leaves just "?width=150".
             var asset = new CmpAsset
             {
                 Id = imageMetadata.Id,
                 Name = imageMetadata.Title,
                 Description = imageMetadata.AltText,
-                Tags = imageMetadata.Tags.Select(x => x.Name),
+                Tags = imageMetadata.Tags?.Select(x => x.Name),
                 Copyright = imageMetadata.AttributionText,
                 Width = imageMetadata.ImageResolution.Width,
                 Height = imageMetadata.ImageResolution.Height,
@@ -115,13 +117,18 @@ namespace AdaptiveImages.CMP
             // Get the root folders
             await SetBearerToken();
 
-            // Only this one response is read for the root list. Its pagination block is
-            // deserialized but not followed.
+            // The root list's next links are followed until none is returned.
             var rootFoldersResponse = await _httpClient.GetStringAsync("folders/");
 
             var rootFolders = JsonSerializer.Deserialize<FoldersDto>(rootFoldersResponse);
             if (rootFolders == null) {
                 return [];
+            }
+
+            for (var nextUrl = rootFolders.Pagination?.Next?.ToString(); !string.IsNullOrEmpty(nextUrl);) {
+                var nextFolders = JsonSerializer.Deserialize<FoldersDto>(await _httpClient.GetStringAsync(nextUrl));
+                rootFolders.Folders.AddRange(nextFolders?.Folders ?? []);
+                nextUrl = nextFolders?.Pagination?.Next?.ToString();
             }
 
             // Start GetFolderById for each root folder

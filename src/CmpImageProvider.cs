@@ -177,6 +177,8 @@ public class CmpImageProvider : IImageProvider
                 catch (Exception exc)
                 {
                     _logger.Service.LogError(exc, "Failed to retrieve metadata for asset with ID '{id}'.", id);
+                    // Dropped from the cache, so the next request for the asset asks the CMP again.
+                    _cache.Service.Remove($"{Name}_{nameof(GetAsync)}_{id}");
                 }
                 finally
                 {

@@ -104,7 +104,7 @@ namespace AdaptiveImages.CMP.Usage
         {
             // Null for content that is not localizable, which then falls back to the
             // language-neutral edit link below.
-            var language = (content as ILocalizable)?.Language.TwoLetterISOLanguageName;
+            var language = (content as ILocalizable)?.Language.Name;
             var contentReference = content.ContentLink.ToReferenceWithoutVersion();
             var urlResolver = UrlResolver.Current;
             var url = urlResolver.GetUrl(contentReference, language,

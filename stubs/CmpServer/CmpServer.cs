@@ -102,7 +102,7 @@ public static class CmpServer
 
 public record CmpFolder(string Id, string Name, string? ParentFolderId);
 
-public record CmpImage(string Id, string Title, string File, string MimeType, int Width, int Height, string? AltText, string? AttributionText, string[] Tags, string FolderId);
+public record CmpImage(string Id, string Title, string File, string MimeType, int Width, int Height, string? AltText, string? AttributionText, string[]? Tags, string FolderId);
 
 public record Lineage(string? Id, string? AssetId, string? Name, string? Uri);
 
@@ -138,7 +138,7 @@ public class CmpData
         FileExtension = Path.GetExtension(image.File).TrimStart('.'),
         image.AltText,
         image.AttributionText,
-        Tags = image.Tags.Select(tag => new { Name = tag }),
+        Tags = image.Tags?.Select(tag => new { Name = tag }),
         image.FolderId
     };
 
@@ -158,7 +158,7 @@ public class CmpData
             ["MimeType"] = image.MimeType,
             ["AltText"] = image.AltText,
             ["Url"] = url,
-            ["Tags"] = image.Tags.Select(tag => (object?)new Dictionary<string, object?> { ["Name"] = tag }).ToList(),
+            ["Tags"] = image.Tags?.Select(tag => (object?)new Dictionary<string, object?> { ["Name"] = tag }).ToList(),
             ["ParentFolderGuid"] = image.FolderId,
             ["FolderGuids"] = folderGuids
         };

@@ -1,8 +1,9 @@
 /*
  * The CMP stand-in's GraphQL endpoint: answers a query's PublicImageAsset field over the images.
  * It applies the field's where filter (_and, _or, and eq, in and like, where like takes % as a
- * wildcard and ignores case; on a list value a filter holds when any element matches), then skip
- * and limit, and gives each item the fields that the query selects.
+ * wildcard and ignores case; on a list value a filter holds when any element matches, and a filter
+ * on the fields of a missing object holds for nothing), then skip and limit, and gives each item
+ * the fields that the query selects.
  */
 using System.Text.RegularExpressions;
 using GraphQLParser.AST;
@@ -60,6 +61,7 @@ public static class GraphQuery
     {
         List<object?> list => list.Any(element => MatchesValue(element, filter)),
         Dictionary<string, object?> nested => Matches(nested, filter),
+        null when filter.Values.Any(condition => condition is Dictionary<string, object?>) => false,
         _ => filter.All(condition => condition.Key switch
         {
             "eq" => Equals(value, condition.Value),

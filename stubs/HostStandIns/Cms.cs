@@ -65,6 +65,7 @@ namespace EPiServer.Framework.Cache
     {
         object? Get(string key);
         T ReadThrough<T>(string key, Func<T> readValue, Func<T, CacheEvictionPolicy> evictionPolicy, ReadStrategy readStrategy);
+        void Remove(string key);
     }
 
     /// <summary>
@@ -76,6 +77,8 @@ namespace EPiServer.Framework.Cache
         private readonly MemoryCache _cache = new(new MemoryCacheOptions());
 
         public object? Get(string key) => _cache.Get(key);
+
+        public void Remove(string key) => _cache.Remove(key);
 
         public T ReadThrough<T>(string key, Func<T> readValue, Func<T, CacheEvictionPolicy> evictionPolicy, ReadStrategy readStrategy)
         {

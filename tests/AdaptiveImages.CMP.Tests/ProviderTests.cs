@@ -85,6 +85,22 @@ public class ProviderTests(CmpServerFixture server) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnAssetWithoutTagsIsReadAndFoundOnceItExists()
+    {
+        await Assert.ThrowsAsync<Exception>(() => Provider.GetAsync("a7"));
+        server.Data.Images.Add(server.Data.Image("a3")! with { Id = "a7", Title = "untagged.png", Tags = null });
+        try
+        {
+            Assert.Null((await Provider.GetAsync("a7"))!.Keywords);
+            Assert.Equal("a7", Assert.Single(await Provider.SearchAsync("untagged", [Provider.Options[0]])).Id);
+        }
+        finally
+        {
+            server.Data.Images.RemoveAll(image => image.Id == "a7");
+        }
+    }
+
+    [Fact]
     public async Task GetUrlAsyncAndDownloadAsyncGiveTheImage()
     {
         Assert.Equal($"{server.Address}/files/mug.gif", await Provider.GetUrlAsync("a4"));

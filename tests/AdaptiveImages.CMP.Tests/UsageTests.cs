@@ -3,6 +3,7 @@ using EPiServer;
 using EPiServer.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using System.Globalization;
 using Xunit;
 
 namespace AdaptiveImages.CMP.Tests;
@@ -51,6 +52,19 @@ public class UsageTests(CmpServerFixture server)
 
         Assert.Equal("a1", Usages(contentId));
         Assert.Equal(first.Id, server.Data.Lineages(["a1"]).Single(lineage => lineage.Uri!.EndsWith($"/{contentId}")).Id);
+    }
+
+    [Fact]
+    public async Task PublishingRecordsTheRegionalLanguageBranchInTheUsageUri()
+    {
+        using var host = await server.StartHost("--Cmp:ReportUsage=true");
+        var contentId = ++_lastContentId;
+        var content = new BasicContent { ContentLink = new ContentReference(contentId), Name = "Regional", Language = CultureInfo.GetCultureInfo("en-GB") };
+        content.Property["Image"] = new SingleImage { Provider = "cmp", Id = "a1" };
+
+        host.Services.GetRequiredService<ContentStore>().Publish(content);
+
+        Assert.EndsWith($"/edit/en-GB/{contentId}", server.Data.Lineages(["a1"]).Single(lineage => lineage.Uri!.EndsWith($"/{contentId}")).Uri);
     }
 
     [Fact]
