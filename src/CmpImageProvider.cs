@@ -141,8 +141,9 @@ public class CmpImageProvider : IImageProvider
     {
         // The key includes the ID, so each asset is cached separately for 30 seconds of sliding
         // inactivity.
+        var cacheKey = $"{Name}_{nameof(GetAsync)}_{id}";
         return await _cache.Service.ReadThrough(
-            $"{Name}_{nameof(GetAsync)}_{id}",
+            cacheKey,
             async () =>
             {
                 // Taken inside the factory, so only cache misses wait on it; the finally releases
@@ -178,7 +179,7 @@ public class CmpImageProvider : IImageProvider
                 {
                     _logger.Service.LogError(exc, "Failed to retrieve metadata for asset with ID '{id}'.", id);
                     // Dropped from the cache, so the next request for the asset asks the CMP again.
-                    _cache.Service.Remove($"{Name}_{nameof(GetAsync)}_{id}");
+                    _cache.Service.Remove(cacheKey);
                 }
                 finally
                 {
