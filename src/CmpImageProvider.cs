@@ -46,7 +46,7 @@ public class CmpImageProvider : IImageProvider
                 // On a miss, ReadStrategy.Wait has the list built once. The key is fixed, so all
                 // callers share one cached tree until 30 minutes pass without a read.
                 return _cache.Service.ReadThrough(
-                    $"AdaptiveImages_CmpProviderOptions",
+                    "AdaptiveImages_CmpProviderOptions",
                     () =>
                     {
                         var options = new List<IImageProviderOption>();
@@ -62,10 +62,9 @@ public class CmpImageProvider : IImageProvider
                         });
 
                         // Blocks on the folder request because both the getter and the cache
-                        // factory are synchronous. Each folder is cast to CmpFolder, so any other
-                        // type throws and ends in the catch.
+                        // factory are synchronous.
                         var folders = _apiClient.Service.GetFolders().GetAwaiter().GetResult();
-                        options.AddRange(folders.Select(folder => CreateOption((CmpFolder)folder)));
+                        options.AddRange(folders.Select(CreateOption));
 
                         return options;
                     },
@@ -75,7 +74,7 @@ public class CmpImageProvider : IImageProvider
             }
             catch (Exception e)
             {
-                // Any failure, from the folder request or a cast, gives editors an empty option
+                // A failed folder request or mapping gives editors an empty option
                 // list instead of an error.
                 _logger.Service.LogError(e, "Failed to retrieve CMP image provider options.");
                 return Array.Empty<IImageProviderOption>();
@@ -126,8 +125,7 @@ public class CmpImageProvider : IImageProvider
     {
         _logger.Service.LogDebug("Downloading asset with ID '{id}' from CMP...", id);
 
-        var metadata = await _apiClient.Service.Get(id);
-        var asset = metadata ?? throw new Exception("Invalid asset ID.");
+        var asset = await _apiClient.Service.Get(id) ?? throw new Exception("Invalid asset ID.");
         var bytes = await _apiClient.Service.Download(asset.Url ?? throw new Exception("No image URL."));
 
         return new ImageProviderAssetData
@@ -155,11 +153,10 @@ public class CmpImageProvider : IImageProvider
                     _logger.Service.LogDebug("Retrieving metadata for asset with ID '{id}' from CMP...", id);
                     // Throws inside the try, so a missing asset is logged and then surfaces as the
                     // generic exception below.
-                    var asset = (await _apiClient.Service.Get(id)) ?? throw new Exception("Invalid asset ID.");
+                    var asset = await _apiClient.Service.Get(id) ?? throw new Exception("Invalid asset ID.");
 
-                    // Filesize is cast to long. Filename is kept only when the name already ends
-                    // with the extension: name photo.jpg with extension jpg keeps photo.jpg, while
-                    // name photo gives null.
+                    // Filename is kept only when the name already ends with the extension: name
+                    // photo.jpg with extension jpg keeps photo.jpg, while name photo gives null.
                     return new ImageProviderAsset
                     {
                         Id = asset.Id,
@@ -168,7 +165,7 @@ public class CmpImageProvider : IImageProvider
                         Copyright = asset.Copyright,
                         Width = asset.Width,
                         Height = asset.Height,
-                        Filesize = (long)asset.Filesize,
+                        Filesize = asset.Filesize,
                         Keywords = asset.Tags,
                         Thumbnail = asset.Thumbnail,
                         Provider = Name,
@@ -204,9 +201,8 @@ public class CmpImageProvider : IImageProvider
         string? url = CacheManager.Get($"{Name}_{nameof(GetUrlAsync)}_{id}") as string;
         if (url == null)
         {
-            var metadata = await _apiClient.Service.Get(id);
-            var asset = metadata ?? throw new Exception("Invalid asset ID.");
-            url = (asset.Url) ?? throw new Exception("Missing image URL.");
+            var asset = await _apiClient.Service.Get(id) ?? throw new Exception("Invalid asset ID.");
+            url = asset.Url ?? throw new Exception("Missing image URL.");
         }
 
         return url;
