@@ -96,7 +96,7 @@ namespace AdaptiveImages.CMP
             {
                 // Only the reason phrase is reported, because the response body is not read on
                 // failure.
-                throw new Exception($"Failed to retrieve initial tokens: " + response.ReasonPhrase);
+                throw new Exception("Failed to retrieve initial tokens: " + response.ReasonPhrase);
             }
         }
     }

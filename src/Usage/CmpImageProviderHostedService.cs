@@ -77,7 +77,7 @@ internal class CmpImageProviderHostedService : IHostedService
     {
         try
         {
-            if (_cmpSettings.ReportUsage != true)
+            if (!_cmpSettings.ReportUsage)
             {
                 _logger.LogDebug("Asset usage reporting is disabled.");
                 return;
@@ -147,7 +147,7 @@ internal class CmpImageProviderHostedService : IHostedService
 
     private void OnDeletingContent(object? sender, EPiServer.DeleteContentEventArgs e)
     {
-        if (_cmpSettings.ReportUsage != true)
+        if (!_cmpSettings.ReportUsage)
         {
             _logger.LogDebug("Asset usage reporting is disabled.");
             return;
