@@ -106,8 +106,7 @@ namespace AdaptiveImages.CMP
         public async Task<byte[]> Download(string url)
         {
             await SetBearerToken();
-            var response = await _httpClient.GetByteArrayAsync(url);
-            return response;
+            return await _httpClient.GetByteArrayAsync(url);
         }
 
         /// <summary>
@@ -176,7 +175,7 @@ namespace AdaptiveImages.CMP
                 await _httpClient.PostAsJsonAsync($"assets/{assetId}/lineages", lineageDto);
             }
             catch (Exception ex) {
-                _logger.LogError(ex, $"Failed to report asset usage to CMP.");
+                _logger.LogError(ex, "Failed to report asset usage to CMP.");
             }
         }
 
@@ -244,13 +243,13 @@ namespace AdaptiveImages.CMP
         public async Task ClearPreviousUsages(IContent content)
         {
             var oldAssetIds = UsageUtils.GetAssetIdsNoLongerInUse(content);
-            var page = UsageUtils.GetContentUri(content);
+            var usageUri = UsageUtils.GetContentUri(content);
 
             // Passing this content's URI limits the result to lineages recorded for this content,
             // so usages of the same assets on other pages are kept. When there are no old IDs, no
             // request is sent.
-            var amendedUsages = await GetUsages(page, oldAssetIds.ToArray());
-            foreach(var usage in amendedUsages) {
+            var previousUsages = await GetUsages(usageUri, oldAssetIds.ToArray());
+            foreach(var usage in previousUsages) {
                 // Both IDs are needed to build the delete path, so entries missing either one are
                 // skipped.
                 if (!string.IsNullOrWhiteSpace(usage.AssetId) && !string.IsNullOrWhiteSpace(usage.Id))

@@ -80,11 +80,11 @@ namespace AdaptiveImages.CMP.Usage
             var assetIds = new HashSet<string>();
             // The HashSet merges ids shared between versions: A,B in one version and B,C in
             // another give A,B,C.
-            foreach (var c in allContent)
+            foreach (var versionContent in allContent)
             {
-                foreach (var i in GetAssetIds(c))
+                foreach (var assetId in GetAssetIds(versionContent))
                 {
-                    assetIds.Add(i);
+                    assetIds.Add(assetId);
                 }
             }
             
