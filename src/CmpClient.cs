@@ -80,7 +80,7 @@ namespace AdaptiveImages.CMP
             // ImageResolution is read without a null check, so a response that lacks
             // image_resolution makes this mapping throw. The thumbnail URL gets ?width=150
             // appended, and a null ThumbnailUrl leaves just "?width=150".
-            var asset = new CmpAsset
+            return new CmpAsset
             {
                 Id = imageMetadata.Id,
                 Name = imageMetadata.Title,
@@ -95,8 +95,6 @@ namespace AdaptiveImages.CMP
                 FileExtension = imageMetadata.FileExtension,
                 MimeType = imageMetadata.MimeType
             };
-
-            return asset;
         }
 
         /// <summary>
@@ -141,11 +139,11 @@ namespace AdaptiveImages.CMP
 
             // WhenAll keeps the input order, so the roots stay in the order of the listing. If any
             // subtree request fails, its exception is rethrown here and no folders are returned.
-            var subFolders = await Task.WhenAll(folderTasks);
+            var folders = await Task.WhenAll(folderTasks);
 
             // Drops roots whose detail body was JSON null. The Select only narrows the nullable
             // type for the compiler.
-            return subFolders
+            return folders
                 .Where(x => x != null)
                 .Select(x => x!)
                 .ToArray();
@@ -304,8 +302,7 @@ namespace AdaptiveImages.CMP
                 }
             }
 
-            var folder = new CmpFolder(folderDto.Id, folderDto.Name, subfolders);
-            return folder;
+            return new CmpFolder(folderDto.Id, folderDto.Name, subfolders);
         }
 
         #region DTOs
